@@ -47,7 +47,7 @@ namespace Valritix
         public List<ValritixInfoEntry> ValritixInfos { get; set; }
         public string[] ValritixInfosStd { get; set; } = new string[5];
         public List<Status>? curStatus { get; set; }
-        public JsonSettingsRoot? CurCpSettingsRead { get; set; }
+        public JsonSettingsRoot CurCpSettingsRead { get; set; }
         public ObservableCollection<CPSettingsElement>? CpSettings { get; set; }
         public bool ShowOnlyChangedSettings { get; set; }
         public ObservableCollection<CPStatusElement>? CpStatus { get; set; }
@@ -511,8 +511,8 @@ namespace Valritix
                     client.DefaultRequestHeaders.Clear();
                     client.DefaultRequestHeaders.Add("Authorization", _sessionId);
                     string reply = await client.GetStringAsync(uri_state);
-                    JsonDashboardReply? dashBoard = JsonConvert.DeserializeObject<JsonDashboardReply>(reply);
-                    JsonLoginReply? logReply = JsonConvert.DeserializeObject<JsonLoginReply>(reply);
+                    JsonDashboardReply dashBoard = JsonConvert.DeserializeObject<JsonDashboardReply>(reply);
+                    JsonLoginReply logReply = JsonConvert.DeserializeObject<JsonLoginReply>(reply);
                     if (dashBoard.groups != null)
                         {
                         foreach (JsonDashboardGroup g in dashBoard.groups)
@@ -556,7 +556,7 @@ namespace Valritix
 
                 HttpResponseMessage httpReply = await client.PostAsync(uri_login, httpContent);
 
-                JsonLoginReply? curReply = JsonConvert.DeserializeObject<JsonLoginReply>(await httpReply.Content.ReadAsStringAsync());
+                JsonLoginReply curReply = JsonConvert.DeserializeObject<JsonLoginReply>(await httpReply.Content.ReadAsStringAsync());
                 if (curReply.logged_in == true)
                     {
                     _sessionId = curReply.session.id;
@@ -757,7 +757,7 @@ namespace Valritix
                         string uri_state = "http://" + deviceAddr + "/json/dashboard.json";
                         client.DefaultRequestHeaders.Add("Authorization", _sessionId);
                         HttpResponseMessage message = await client.GetAsync(uri_state);
-                        JsonDashboardReply? dashBoard = JsonConvert.DeserializeObject<JsonDashboardReply>(await message.Content.ReadAsStringAsync());
+                        JsonDashboardReply dashBoard = JsonConvert.DeserializeObject<JsonDashboardReply>(await message.Content.ReadAsStringAsync());
                         if (dashBoard.groups != null)
                             {
                             foreach (JsonDashboardGroup g in dashBoard.groups)
@@ -804,7 +804,7 @@ namespace Valritix
                             {
                             string uri_settings = "http://" + deviceAddr + "/json/settings.json";
                             HttpResponseMessage message2 = await client.GetAsync(uri_settings);
-                            JsonSettingsRoot? setRoot = JsonConvert.DeserializeObject<JsonSettingsRoot>(await message2.Content.ReadAsStringAsync());
+                            JsonSettingsRoot setRoot = JsonConvert.DeserializeObject<JsonSettingsRoot>(await message2.Content.ReadAsStringAsync());
                             if (setRoot.groups != null)
                                 {
                                 foreach (JsonSettingsGroup g in setRoot.groups)
@@ -1234,7 +1234,7 @@ namespace Valritix
         public void GenerateStatus(JsonDashboardReply dashBoard)
             {
             curStatus = new List<Status>();
-            foreach (JsonDashboardGroup? g in dashBoard.groups)
+            foreach (JsonDashboardGroup g in dashBoard.groups)
                 {
                 Status curStat = new Status();
                 curStat.label = g.label;
@@ -1267,7 +1267,7 @@ namespace Valritix
                         string uri_state = "http://" + deviceAddr + "/json/dashboard.json";
                         client.DefaultRequestHeaders.Add("Authorization", _sessionId);
                         HttpResponseMessage message = await client.GetAsync(uri_state);
-                        JsonDashboardReply? dashBoard = JsonConvert.DeserializeObject<JsonDashboardReply>(await message.Content.ReadAsStringAsync());
+                        JsonDashboardReply dashBoard = JsonConvert.DeserializeObject<JsonDashboardReply>(await message.Content.ReadAsStringAsync());
 
                         // The raw status is captured before ParseField runs, so the status view
                         // shows every group, including those without a matching info entry.
@@ -1363,7 +1363,7 @@ namespace Valritix
                         client.DefaultRequestHeaders.Add("Authorization", _sessionId);
                         HttpResponseMessage message2 = await client.GetAsync(uri_settings);
 
-                        JsonSettingsRoot? setRoot = JsonConvert.DeserializeObject<JsonSettingsRoot>(await message2.Content.ReadAsStringAsync());
+                        JsonSettingsRoot setRoot = JsonConvert.DeserializeObject<JsonSettingsRoot>(await message2.Content.ReadAsStringAsync());
                         CurCpSettingsRead = setRoot;
                         // The reboot flag is replaced, not accumulated, on every read, so a later
                         // read after a reboot clears it.
@@ -1639,7 +1639,7 @@ namespace Valritix
         public void ParseSettingsFields(bool updateAll = false)
             {
             ObservableCollection<CPSettingsElement> newcps = new ObservableCollection<CPSettingsElement>();
-            JsonSettingsRoot? settings = CurCpSettingsRead;
+            JsonSettingsRoot settings = CurCpSettingsRead;
             int group = 0;
             int subgroup = 0;
             int setting = 0;
@@ -1658,7 +1658,7 @@ namespace Valritix
 
             if (settings.groups != null && cpsl != null)
                 {
-                foreach (JsonSettingsGroup? g in settings.groups)
+                foreach (JsonSettingsGroup g in settings.groups)
                     {
                     group++;
                     subgroup = 0;
@@ -1679,7 +1679,7 @@ namespace Valritix
                         }
 
                     cps.ColorChanged = Brushes.Black;
-                    foreach (JsonSettingsSubGroup? sg in g.sub_groups)
+                    foreach (JsonSettingsSubGroup sg in g.sub_groups)
                         {
                         // The password subgroup is never listed, so it cannot be edited or
                         // exported here.
