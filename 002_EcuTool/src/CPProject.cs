@@ -8,6 +8,7 @@ using System.Net;
 using System.Security;
 using System.Threading.Tasks;
 using System.Windows.Controls;
+using Valritix;
 
 namespace EcuTool
 {
@@ -435,7 +436,7 @@ namespace EcuTool
                 // whatever the device state turned out to be.
                 dev._refreshBusy = true;
                 await dev.LoginAsync("", "", "");
-                if(dev._deviceState == NorraLia.devState.operational)
+                if(dev._deviceState == NorraLia.devState.active)
                 {
                     dev.ClearEntryValues();
                     await dev.GetFwVersionAsync();
@@ -508,7 +509,7 @@ namespace EcuTool
                 // here returns null.
                 retVal.Add("Session Number;Start Date;Start Time;Duration;Energy [Wh];RFID-Tag");
                 await dev.LoginAsync("", "", "");
-                if(dev._deviceState == NorraLia.devState.operational)
+                if(dev._deviceState == NorraLia.devState.active)
                 {
                     for (int t = 0; t < dev._noOfChargingPoints; t++)
                     {
@@ -566,7 +567,7 @@ namespace EcuTool
             {
                 dev._refreshBusy = true;
                 await dev.LoginAsync("", "", "");
-                if(dev._deviceState == NorraLia.devState.operational)
+                if(dev._deviceState == NorraLia.devState.active)
                 {
                     retVal = await dev.GetWhitelistAsync();
                     Log(System.Windows.Application.Current.Resources["CPPRJ_EXPORT_WHTL_INFO"].ToString() + " " + dev.deviceName + " - " + dev.deviceAddr);
@@ -607,7 +608,7 @@ namespace EcuTool
             {
                 dev._refreshBusy = true;
                 await dev.LoginAsync("", "", "");
-                if(dev._deviceState == NorraLia.devState.operational)
+                if(dev._deviceState == NorraLia.devState.active)
                 {
                     // Without clearing, the clear step is skipped and counts as success, so the
                     // upload below always runs.
@@ -759,7 +760,7 @@ namespace EcuTool
             {
                 dev._refreshBusy = true;
                 await dev.LoginAsync("", "", "");
-                if(dev._deviceState == NorraLia.devState.operational)
+                if(dev._deviceState == NorraLia.devState.active)
                 {
                     logs = await dev.GetLogsAsync();
                     Log(System.Windows.Application.Current.Resources["CPPRJ_EXPORTLOG_INFO1"].ToString() + " " + dev.deviceName + " - " + dev.deviceAddr + " " + System.Windows.Application.Current.Resources["CPPRJ_EXPORTLOG_INFO2"].ToString());
@@ -797,7 +798,7 @@ namespace EcuTool
             {
                 dev._refreshBusy = true;
                 await dev.LoginAsync("", "", "");
-                if(dev._deviceState == NorraLia.devState.operational)
+                if(dev._deviceState == NorraLia.devState.active)
                 {
                     if (await dev.RebootAsync(false))
                     {

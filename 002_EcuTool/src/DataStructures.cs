@@ -14,7 +14,5 @@ namespace EcuTool
         string[] GetIPAddressWlan();
     }
 
-    public enum entrySource { dashboard, settings, settingsOrDashboard }
-
     public enum entryTooltipMode{ description, value }
 }

@@ -15,6 +15,7 @@ using System.Windows.Media;
 using System.Windows.Markup;
 using System.Windows.Threading;
 using Microsoft.Win32;
+using Valritix;
 
 namespace EcuTool
 {
@@ -75,14 +76,14 @@ namespace EcuTool
                     if (FindResource("Body_Content_DataGrid_Centering") is Style sty)
                     {
                         col.CellStyle = new(typeof(DataGridCell), sty);
-                        _ = col.CellStyle.Setters.Add(new Setter(ToolTipProperty, bindingTooltip));
+                        col.CellStyle.Setters.Add(new Setter(ToolTipProperty, bindingTooltip));
                     }
 
                     // Read before Add, so it equals the index the column is about to get. It
                     // differs from the info index as soon as XAML columns come first or an info is
                     // hidden.
                     info._colIdx = dg.Columns.Count;
-                    _ = dg.Columns.Add(col);
+                    dg.Columns.Add(col);
                 }
                 ++debug;
             }
@@ -115,7 +116,7 @@ namespace EcuTool
                     {
                         Binding bindingTooltip = new() { UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged, Mode = BindingMode.TwoWay, Path = new PropertyPath("ValritixInfosStd[" + stdColCnt.ToString() + "]") };
                         col.CellStyle = new(typeof(DataGridCell), sty);
-                        _ = col.CellStyle.Setters.Add(new Setter(ToolTipProperty, bindingTooltip));
+                        col.CellStyle.Setters.Add(new Setter(ToolTipProperty, bindingTooltip));
                     }
                     ++stdColCnt;
                 }
@@ -185,7 +186,7 @@ namespace EcuTool
                     if (FindResource("Body_Content_DataGrid_Centering") is Style sty)
                     {
                         col.CellStyle = new(typeof(DataGridCell), sty);
-                        _ = col.CellStyle.Setters.Add(new Setter(ToolTipProperty, ToolTip));
+                        col.CellStyle.Setters.Add(new Setter(ToolTipProperty, ToolTip));
                     }
                 }
 
@@ -1170,7 +1171,7 @@ namespace EcuTool
                 {
                     selectedCP.devShowPwd = "Hidden";
                     selectedCP.devHidePwd = "Visible";
-                    _ = selectedCP.SwitchPwd2Hidden("");
+                    selectedCP.SwitchPwd2Hidden("");
                     RefreshGrid();
                 }
                 else

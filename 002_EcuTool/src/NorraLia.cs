@@ -13,6 +13,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
+using Valritix;
 
 namespace EcuTool
 {        
@@ -395,7 +396,7 @@ namespace EcuTool
                         {
                             if (deviceSwVersion.Contains(src.swVer) || src.swVer == "*")
                             {
-                                if (src.entrySrc == entrySource.all || src.entrySrc == entrySource.settingsOrDashboard)
+                                if (src.entrySrc == entrySource.dashboard || src.entrySrc == entrySource.settingsOrDashboard)
                                 {
 
                                     int maxParts = 1;
