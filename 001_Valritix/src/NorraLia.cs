@@ -264,7 +264,7 @@ namespace Valritix
 
         public bool GetBusyFlag()
             {
-            return false;
+            return _refreshBusy;
             }
 
         public void SetBusyFlag()
