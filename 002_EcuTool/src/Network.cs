@@ -86,7 +86,7 @@ namespace EcuTool
         {
             string pattern = @"(\d{1,3}\.\d{1,3}\.\d{1,3})\.";
             _devices.Clear();
-            Match m = Regex.Match(ip, pattern);
+            Match m = Regex.Match(ip ?? "", pattern);
             if (m.Success)
             {
                 List<Task<NetworkDeviceFound?>> taskGet = new();

@@ -67,6 +67,7 @@ namespace EcuTool.Tests
         public async Task SearchOfAnAddressWithoutThreeDottedNumbersFindsNothing()
         {
             Assert.Empty((await new Network().SearchForDevicesAsync("127.0.1"))!);
+            Assert.Empty((await new Network().SearchForDevicesAsync(null!))!);
         }
 
         [Fact]
