@@ -762,7 +762,7 @@ namespace Valritix
                             {
                             foreach (JsonDashboardGroup g in dashBoard.groups)
                                 {
-                                foreach (JsonDashboardField f in g.fields)
+                                foreach (JsonDashboardField f in g.fields ?? new List<JsonDashboardField>())
                                     {
                                     if (f.value != null)
                                         {
@@ -1210,7 +1210,7 @@ namespace Valritix
                 string data = "aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa";
                 byte[] buffer = Encoding.ASCII.GetBytes(data);
                 int timeout = 250;
-                Ping pingSender = new Ping();
+                using Ping pingSender = new Ping();
                 PingReply reply = pingSender.Send(addrPing, timeout, buffer);
                 if (reply.Status == IPStatus.Success)
                     {
@@ -1245,9 +1245,8 @@ namespace Valritix
                         {
                         StatusEntry curStatusEntry = new StatusEntry();
                         curStatusEntry.label = dash.label;
-                        // dash.value must not be null here, because ToString is called before the
-                        // ?? fallback.
-                        curStatusEntry.value = dash.value.ToString() ?? "";
+                        // A null value gives an empty text.
+                        curStatusEntry.value = dash.value?.ToString() ?? "";
                         curStat.entries.Add(curStatusEntry);
                         }
                     }
@@ -1277,7 +1276,7 @@ namespace Valritix
                             {
                             foreach (JsonDashboardGroup g in dashBoard.groups)
                                 {
-                                foreach (JsonDashboardField f in g.fields)
+                                foreach (JsonDashboardField f in g.fields ?? new List<JsonDashboardField>())
                                     {
                                     if (f.value != null)
                                         {
@@ -1525,12 +1524,13 @@ namespace Valritix
                                             setParamString += e.Options[int.Parse(e.ValueWrite)].Value;
                                             setParamString += @"},";
                                             break;
+                                        case "password":
                                         case "string":
                                             setParamString += @"{""key"":""";
                                             setParamString += e.Key;
-                                            setParamString += @""",""value"":""";
-                                            setParamString += e.ValueWrite;
-                                            setParamString += @"""},";
+                                            setParamString += @""",""value"":";
+                                            setParamString += JsonConvert.ToString(e.ValueWrite);
+                                            setParamString += @"},";
                                             break;
                                         case "int":
                                             setParamString += @"{""key"":""";
@@ -2084,9 +2084,8 @@ namespace Valritix
                         client.DefaultRequestHeaders.Add("Authorization", _sessionId);
                         
                         string strWhtl= @"{""type"":""local"",""command"":""add"",""tags"":[";
-                        // whtl must not be empty, because Last throws on an empty list. The throw
-                        // is caught and leaves ret true.
-                        string last = whtl.Last();
+                        // An empty list sends nothing and leaves ret true.
+                        string? last = whtl.LastOrDefault();
                         
                         int cnt = 0;
                         foreach (string s in whtl)
@@ -2113,7 +2112,7 @@ namespace Valritix
                                 if (cnt == 100 || s == last)    // 100 items at max (Professional 5.2.46)
                                     {
                                     cnt = 0;
-                                    strWhtl += @"]}" + '\n';
+                                    strWhtl = strWhtl.TrimEnd(',') + @"]}" + '\n';
                                     StringContent httpContent = new StringContent(strWhtl, Encoding.UTF8, "application/json");
                                     HttpResponseMessage message = await client.PostAsync(uri_state, httpContent);
                                     string? messageString = await message.Content.ReadAsStringAsync();
@@ -2140,6 +2139,7 @@ namespace Valritix
                     catch
                         {
                         deviceStatusSrc = "/Images/led_gelb.png";
+                        ret = false;
                         }
                     }
                 }
@@ -2190,6 +2190,7 @@ namespace Valritix
                             return msg;
                             }
 
+                        msg.Position = 0;
                         return msg;
                         }
                     catch
@@ -2216,7 +2217,7 @@ namespace Valritix
                     try
                         {
                         client4logs.Timeout = TimeSpan.FromMilliseconds(4 * 60 * 1000);
-                        string uri_state = "http://" + deviceAddr + ":8020/export/logs?id=LogDownloadButton_custom";
+                        string uri_state = "http://" + deviceAddr.Split(':')[0] + ":8020/export/logs?id=LogDownloadButton_custom";
                         HttpRequestMessage wallBoxMsgState = new HttpRequestMessage(HttpMethod.Options, uri_state);
 
                         client4logs.DefaultRequestHeaders.Clear();
@@ -2236,6 +2237,7 @@ namespace Valritix
                             return msg;
                             }
 
+                        msg.Position = 0;
                         return msg;
                         }
                     catch
@@ -2576,7 +2578,8 @@ namespace Valritix
         /// <summary>
         /// Entry 7 is read as the current limit per charging point, after fresh settings are
         /// loaded. Non-zero means charging, so the limit is saved and set to 0; zero means paused,
-        /// so the saved limit is written back. Returns true when paused, false when resumed.
+        /// so the saved limit is written back. Returns true when paused, false when resumed or when
+        /// the device did not accept the pause.
         /// </summary>
         public async Task<bool> ToggleOpCurrentPause(int i) // i = _chargePoint - 0 or 1
             {
@@ -2612,7 +2615,7 @@ namespace Valritix
                         UpdateOpCurrentText(0, i);
                         }
 
-                    return true;
+                    return ret;
                     }
                 else
                     {
