@@ -445,7 +445,7 @@ namespace EcuTool
                             Filter = "CSV files\u00A0(*.csv)|*.csv",
                             FilterIndex = 2,
                             RestoreDirectory = true,
-                            FileName = "statistics_" + toExport.deviceName + "_" + toExport.deviceArtNo + "_" + DateTime.Now.ToShortDateString()
+                            FileName = "statistics_" + toExport.deviceName + "_" + toExport.deviceArtNo + "_" + DateTime.Now.ToShortDateString().Replace('/', '-')
                         };
 
                         if (saveCSVFileDialog.ShowDialog() == true)
@@ -463,7 +463,7 @@ namespace EcuTool
                         Log(Application.Current.Resources["MW_STATUSMSG_EXPORTSTATS_ERR2"].ToString());
                 }
             }
-            catch { }
+            catch (Exception ex) { Log(ex.Message); }
             Mouse.OverrideCursor = null;
         }
 
@@ -500,8 +500,8 @@ namespace EcuTool
                 if (toExport != null)
                 {
                     // This is a plain substring test, so any version string containing "5.2" or
-                    // "5.3" passes, such as "5.21" or "15.3". A null version throws and is
-                    // swallowed by the catch.
+                    // "5.3" passes, such as "5.21" or "15.3". A null version throws and the
+                    // catch logs the error.
                     if (toExport.deviceSwVersion.Contains("5.2") || toExport.deviceSwVersion.Contains("5.3"))
                     {
                         statsTable = await _project.ExportWhitelistAsync(toExport);
@@ -543,7 +543,7 @@ namespace EcuTool
                 else
                     Log(Application.Current.Resources["MW_STATUSMSG_EXPORTWHTL_ERR2"].ToString());
             }
-            catch { }
+            catch (Exception ex) { Log(ex.Message); }
             Mouse.OverrideCursor = null;
         }
 
@@ -678,7 +678,7 @@ namespace EcuTool
             {
                 List<string> statsTable = await _project.ExportAllChargingStatsAsync();
 
-                // A null result throws and is swallowed by the catch. An empty one shows no
+                // A null result throws and the catch logs the error. An empty one shows no
                 // dialog.
                 if (statsTable.Count > 0)
                 {
@@ -690,7 +690,7 @@ namespace EcuTool
                         Filter = "CSV files\u00A0(*.csv)|*.csv",
                         FilterIndex = 2,
                         RestoreDirectory = true,
-                        FileName = "statistics_" + DateTime.Now.ToShortDateString()
+                        FileName = "statistics_" + DateTime.Now.ToShortDateString().Replace('/', '-')
                     };
 
                     if (saveCSVFileDialog.ShowDialog() == true)
@@ -700,7 +700,7 @@ namespace EcuTool
                     }
                 }
             }
-            catch { }
+            catch (Exception ex) { Log(ex.Message); }
             Mouse.OverrideCursor = null;
         }
 
@@ -751,7 +751,7 @@ namespace EcuTool
                             Filter = "ZIP files\u00A0(*.zip)|*.zip",
                             FilterIndex = 2,
                             RestoreDirectory = true,
-                            FileName = "log_" + toExport.deviceName + "_" + toExport.deviceArtNo + "_" + DateTime.Now.ToShortDateString()
+                            FileName = "log_" + toExport.deviceName + "_" + toExport.deviceArtNo + "_" + DateTime.Now.ToShortDateString().Replace('/', '-')
                         };
 
                         if (saveCSVFileDialog.ShowDialog() == true)
@@ -774,7 +774,7 @@ namespace EcuTool
                 else
                     Log(Application.Current.Resources["MW_STATUSMSG_EXPORTLOG_ERR2"].ToString());
             }
-            catch {}
+            catch (Exception ex) { Log(ex.Message); }
             Mouse.OverrideCursor = null;
         }
 

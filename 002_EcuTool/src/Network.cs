@@ -128,11 +128,11 @@ namespace EcuTool
             HttpWebRequest? request = WebRequest.Create("http://" + uri) as HttpWebRequest;
             request!.Method = "GET";
  
-            WebResponse? response = request.GetResponse();
+            using WebResponse? response = request.GetResponse();
             if (response != null)
             {
                 string? ip = response.ResponseUri.ToString();
-                string pattern = @"http://(.*)/";
+                string pattern = @"http://([^/]*)/";
                 Match m = Regex.Match(ip, pattern);
                 if (m.Success)
                 {

@@ -21,15 +21,17 @@ namespace EcuTool
 
         /// <summary>
         /// List mode takes the chosen interface's address; manual mode accepts four octets, or
-        /// three with or without a trailing dot, and then appends host 1.
+        /// three with or without a trailing dot, and then appends host 1. All-interfaces mode needs
+        /// no address.
         /// </summary>
         private void OnOk(object sender, RoutedEventArgs e)
         {
             if(SelectInterfaceMode.IsChecked == true)
             {
-                if(InterfaceList.SelectedIndex != -1)
+                // intAddr is null for an interface without an IPv4 address, which counts as no
+                // selection.
+                if(InterfaceList.SelectedIndex != -1 && _networkDevices![InterfaceList.SelectedIndex].intAddr != null)
                 {
-                    // intAddr is null for an interface without an IPv4 address.
                     _selectedInterface = _networkDevices![InterfaceList.SelectedIndex].intAddr!;
                     DialogResult = true;
                 }
@@ -37,6 +39,10 @@ namespace EcuTool
                 {
                     DialogResult = false;
                 }
+            }
+            else if (SelectManualMode.IsChecked != true)
+            {
+                DialogResult = true;
             }
             else
             {
@@ -82,7 +88,7 @@ namespace EcuTool
 
         private void OnTableDoubleClick(object sender, RoutedEventArgs e)
         {
-            if (InterfaceList.SelectedIndex == -1)
+            if (InterfaceList.SelectedIndex == -1 || _networkDevices![InterfaceList.SelectedIndex].intAddr == null)
                 return;
             // Double-click selects list mode and accepts at once.
             SelectInterfaceMode.IsChecked = true;

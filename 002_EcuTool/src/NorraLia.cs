@@ -85,7 +85,7 @@ namespace EcuTool
             }
             catch
             {
-                foreach (ValritixInfoEntry entry in ValritixInfos)
+                foreach (ValritixInfoEntry entry in ValritixInfos ?? new List<ValritixInfoEntry>())
                 {
                     entry.entryName = "";
                     entry.entryTooltip = "";
@@ -517,7 +517,7 @@ namespace EcuTool
                         {
                             foreach (JsonDashboardGroup grp in dashBrd.groups)
                             {
-                                foreach (JsonDashboardField var in grp.fields)
+                                foreach (JsonDashboardField var in grp.fields ?? new List<JsonDashboardField>())
                                 {
                                     if (var.value != null && var.key != null)
                                     {
@@ -650,7 +650,7 @@ namespace EcuTool
                         {
                             foreach (JsonDashboardGroup grp in dashBrd.groups)
                             {
-                                foreach (JsonDashboardField var in grp.fields)
+                                foreach (JsonDashboardField var in grp.fields ?? new List<JsonDashboardField>())
                                 {
                                     if (var.value != null && var.key != null)
                                     {
@@ -954,7 +954,7 @@ namespace EcuTool
                         client.DefaultRequestHeaders.Add("Authorization", _sessionId);
 
                         JsonString = "{\"type\":\"local\",\"command\":\"add\",\"tags\":[";
-                        string last = whtl.Last();
+                        string? last = whtl.LastOrDefault();
 
                         int acount = 0;
                         foreach (string ss in whtl)
@@ -971,7 +971,7 @@ namespace EcuTool
                             if (acount == 100 || ss == last)
                             {
                                 acount = 0;
-                                JsonString += "]}\n";
+                                JsonString = JsonString.TrimEnd(',') + "]}\n";
                                 var content = new StringContent(JsonString, Encoding.UTF8, "application/json");
                                 var response = await client.PostAsync(uri_state, content);
                                 var responseString = await response.Content.ReadAsStringAsync();
@@ -996,6 +996,7 @@ namespace EcuTool
                     catch
                     {
                         deviceStatusSrc = "/Images/led_gelb.png";
+                        ret = false;
                     }
                 }
             }
@@ -1076,7 +1077,7 @@ namespace EcuTool
 
                             client4logs.Timeout = TimeSpan.FromMilliseconds(240000);
 
-                            string uri_state = "http://" + deviceAddr + ":8020/export/logs?id=LogDownloadButton_custom";
+                            string uri_state = "http://" + deviceAddr.Split(':')[0] + ":8020/export/logs?id=LogDownloadButton_custom";
 
                             var loginRequest = new HttpRequestMessage(
                                     HttpMethod.Options,
@@ -1176,7 +1177,7 @@ namespace EcuTool
         {
             _protPwd = ProtectString(pwd);
 
-            int maskedLength = devShowPwdValue.Length;
+            int maskedLength = pwd.Length;
             devShowPwdMasked = new string('*', maskedLength);
         }
 

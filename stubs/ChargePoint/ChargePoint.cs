@@ -126,6 +126,8 @@ namespace ChargePointStandIn
             }
 
             context.Response.StatusCode = status;
+            if (status == 302)
+                context.Response.RedirectLocation = "/web/index.html";
             context.Response.ContentType = contentType;
             context.Response.ContentLength64 = reply.Length;
             context.Response.OutputStream.Write(reply);
@@ -140,7 +142,10 @@ namespace ChargePointStandIn
             string path = request.Url!.AbsolutePath;
             string method = request.HttpMethod;
 
+            // The root page redirects to the web interface's start page in a nested path.
             if (method == "GET" && path == "/")
+                return Text(302, "text/html", "");
+            if (method == "GET" && path == "/web/index.html")
                 return Text(200, "text/html", "<!DOCTYPE html><html><body>Charge point " + _serial + "</body></html>");
             if (method == "GET" && path == "/json/dashboard.json")
                 return Json(loggedIn ? Dashboard() : new JsonObject { ["logged_in"] = false, ["manufacturerSerial"] = _serial });

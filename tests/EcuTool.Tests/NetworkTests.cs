@@ -11,7 +11,8 @@ namespace EcuTool.Tests
 {
     /// <summary>
     /// Two stand-in charge points: one on 127.0.0.1 port 80, where the search probes, and one on a
-    /// free port, added by address.
+    /// free port, added by address. Their root page redirects to a nested path, which the address
+    /// found must not keep.
     /// </summary>
     public sealed class ChargePoints : IDisposable
     {
