@@ -22,6 +22,7 @@ namespace ChargePointStandIn
     public class ChargePoint
     {
         private const string FirmwareVersion = "5.22.3-12345-standin";
+        private const string StartPage = "/web/index.html";
 
         private readonly HttpListener _listener = new();
         private readonly object _lock = new();
@@ -127,7 +128,7 @@ namespace ChargePointStandIn
 
             context.Response.StatusCode = status;
             if (status == 302)
-                context.Response.RedirectLocation = "/web/index.html";
+                context.Response.RedirectLocation = StartPage;
             context.Response.ContentType = contentType;
             context.Response.ContentLength64 = reply.Length;
             context.Response.OutputStream.Write(reply);
@@ -145,7 +146,7 @@ namespace ChargePointStandIn
             // The root page redirects to the web interface's start page in a nested path.
             if (method == "GET" && path == "/")
                 return Text(302, "text/html", "");
-            if (method == "GET" && path == "/web/index.html")
+            if (method == "GET" && path == StartPage)
                 return Text(200, "text/html", "<!DOCTYPE html><html><body>Charge point " + _serial + "</body></html>");
             if (method == "GET" && path == "/json/dashboard.json")
                 return Json(loggedIn ? Dashboard() : new JsonObject { ["logged_in"] = false, ["manufacturerSerial"] = _serial });
