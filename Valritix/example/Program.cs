@@ -1,5 +1,5 @@
 // Drives Valritix.NorraLia against one charge point, or the stand-in of stubs/ChargePoint:
-//   dotnet run --project 001_Valritix/example -- <address> <user> <password> [key=value]
+//   dotnet run --project Valritix/example -- <address> <user> <password> [key=value]
 // A string value keeps its JSON quotes, e.g. ChargePointName_custom="Garage".
 using System;
 using Valritix;
