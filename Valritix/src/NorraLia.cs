@@ -1332,18 +1332,15 @@ namespace Valritix
             if (ValritixInfos != null && ValritixInfos.Count > 0 && _sessionId != "" && deviceArtNo != ValritixInfos[0].entryValue)
                 {
                 deviceStatusSrc = "/Images/led_grau.png";
-                object reso1; object reso2;
-                string resox1 = ""; string resox2 = "";
+                string artNoNotFit = ""; string wasFound = "";
                 try
                     {
-                    reso1 = Application.Current.Resources["VALRITIX_ARTNONOTFIT"];
-                    resox1 = reso1.ToString();
-                    reso2 = Application.Current.Resources["VALRITIX_WASFOUND"];
-                    resox2 = reso2.ToString();
+                    artNoNotFit = Application.Current.Resources["VALRITIX_ARTNONOTFIT"].ToString();
+                    wasFound = Application.Current.Resources["VALRITIX_WASFOUND"].ToString();
                     }
                 catch { }
 
-                return (resox1 + " " + ValritixInfos[0].entryValue + " " + resox2);
+                return (artNoNotFit + " " + ValritixInfos[0].entryValue + " " + wasFound);
                 }
 
             return "";
@@ -1445,9 +1442,9 @@ namespace Valritix
                         client.DefaultRequestHeaders.Add("Authorization", _sessionId);
                         // value is inserted raw into the JSON. Callers must pass a JSON literal:
                         // numbers as they are, strings with their own quotes.
-                        StringContent strOp4Pause = new StringContent(@"{""params"":[{""key"":""" + key + @""",""value"":" + value + @"}]}",
+                        StringContent settingContent = new StringContent(@"{""params"":[{""key"":""" + key + @""",""value"":" + value + @"}]}",
                                                                 Encoding.UTF8, "application/json");
-                        HttpResponseMessage httpReply = await client.PostAsync(uri_state, strOp4Pause);
+                        HttpResponseMessage httpReply = await client.PostAsync(uri_state, settingContent);
                         string ret = await httpReply.Content.ReadAsStringAsync();
                         if (httpReply.IsSuccessStatusCode)
                             {
@@ -1714,10 +1711,10 @@ namespace Valritix
 
                             // Keeps the expanded state of subgroups across refreshes by matching
                             // the positional Uid.
-                            int fz = cpsl.FindIndex(v => v.Uid == cpsSg.Uid);
-                            if (fz != -1)
+                            int prevIdx = cpsl.FindIndex(v => v.Uid == cpsSg.Uid);
+                            if (prevIdx != -1)
                                 {
-                                cpsSg.IsExpanded = cpsl[fz].IsExpanded;
+                                cpsSg.IsExpanded = cpsl[prevIdx].IsExpanded;
                                 }
 
                             newcps.Add(cpsSg);
@@ -1776,13 +1773,13 @@ namespace Valritix
                                                 // Without updateAll, the pending edit, its colour
                                                 // and its write flag are carried over by Uid, so a
                                                 // refresh does not discard unsent changes.
-                                                fz = cpsl.FindIndex(s => s.Uid == cpsE.Uid);
-                                                if (fz >= 0)
+                                                prevIdx = cpsl.FindIndex(s => s.Uid == cpsE.Uid);
+                                                if (prevIdx >= 0)
                                                     {
-                                                    cpsE.ValueWrite = cpsl[fz].ValueWrite;
-                                                    cpsE.ColorChanged = cpsl[fz].ColorChanged;
-                                                    cpsE.ToWrite = cpsl[fz].ToWrite;
-                                                    cpsE.IsExpanded = cpsl[fz].IsExpanded;
+                                                    cpsE.ValueWrite = cpsl[prevIdx].ValueWrite;
+                                                    cpsE.ColorChanged = cpsl[prevIdx].ColorChanged;
+                                                    cpsE.ToWrite = cpsl[prevIdx].ToWrite;
+                                                    cpsE.IsExpanded = cpsl[prevIdx].IsExpanded;
                                                     }
                                                 }
 
@@ -1799,12 +1796,12 @@ namespace Valritix
                                                 }
                                             else
                                                 {
-                                                fz = cpsl.FindIndex(s => s.Uid == cpsE.Uid);
-                                                if (fz >= 0)
+                                                prevIdx = cpsl.FindIndex(s => s.Uid == cpsE.Uid);
+                                                if (prevIdx >= 0)
                                                     {
-                                                    cpsE.ValueWrite = cpsl[fz].ValueWrite;
-                                                    cpsE.ColorChanged = cpsl[fz].ColorChanged;
-                                                    cpsE.ToWrite = cpsl[fz].ToWrite;
+                                                    cpsE.ValueWrite = cpsl[prevIdx].ValueWrite;
+                                                    cpsE.ColorChanged = cpsl[prevIdx].ColorChanged;
+                                                    cpsE.ToWrite = cpsl[prevIdx].ToWrite;
                                                     }
                                                 }
                                             cpsE.showText = "Visible";
@@ -1839,12 +1836,12 @@ namespace Valritix
                                                 }
                                             else
                                                 {
-                                                fz = cpsl.FindIndex(s => s.Uid == cpsE.Uid);
-                                                if (fz >= 0)
+                                                prevIdx = cpsl.FindIndex(s => s.Uid == cpsE.Uid);
+                                                if (prevIdx >= 0)
                                                     {
-                                                    cpsE.ValueWrite = cpsl[fz].ValueWrite;
-                                                    cpsE.ColorChanged = cpsl[fz].ColorChanged;
-                                                    cpsE.ToWrite = cpsl[fz].ToWrite;
+                                                    cpsE.ValueWrite = cpsl[prevIdx].ValueWrite;
+                                                    cpsE.ColorChanged = cpsl[prevIdx].ColorChanged;
+                                                    cpsE.ToWrite = cpsl[prevIdx].ToWrite;
                                                     }
                                                 }
 
@@ -1877,12 +1874,12 @@ namespace Valritix
                                                 }
                                             else
                                                 {
-                                                fz = cpsl.FindIndex(s => s.Uid == cpsE.Uid);
-                                                if (fz >= 0)
+                                                prevIdx = cpsl.FindIndex(s => s.Uid == cpsE.Uid);
+                                                if (prevIdx >= 0)
                                                     {
-                                                    cpsE.ValueWrite = cpsl[fz].ValueWrite;
-                                                    cpsE.ColorChanged = cpsl[fz].ColorChanged;
-                                                    cpsE.ToWrite = cpsl[fz].ToWrite;
+                                                    cpsE.ValueWrite = cpsl[prevIdx].ValueWrite;
+                                                    cpsE.ColorChanged = cpsl[prevIdx].ColorChanged;
+                                                    cpsE.ToWrite = cpsl[prevIdx].ToWrite;
                                                     }
                                                 }
 
@@ -2350,8 +2347,7 @@ namespace Valritix
                 {
                 _protPwd = ProtectString(pwd);
                 _sessionId = "";
-                int num = devShowPwdValue.Length;
-                devShowPwdMasked = new string('*', num);
+                devShowPwdMasked = new string('*', devShowPwdValue.Length);
                 }
             }
 
@@ -2434,11 +2430,11 @@ namespace Valritix
 
                                         // The expanded state is carried over by row name, so rows
                                         // with the same name share it.
-                                        int fz = cpsl.FindIndex(v => v.Name == curStatElem.Name);
+                                        int prevIdx = cpsl.FindIndex(v => v.Name == curStatElem.Name);
                                         curStatElem.IsExpanded = true;
-                                        if (fz != -1)
+                                        if (prevIdx != -1)
                                             {
-                                            curStatElem.IsExpanded = cpsl[fz].IsExpanded;
+                                            curStatElem.IsExpanded = cpsl[prevIdx].IsExpanded;
                                             }
 
                                         newcps.Add(curStatElem);
@@ -2452,11 +2448,11 @@ namespace Valritix
                                         curStatElem.Name = t.name;
                                         curStatElem.Value1 = t.remoteAddress;
                                         curStatElem.Group = curStat.Group;
-                                        int fz = cpsl.FindIndex(v => v.Name == curStatElem.Name);
+                                        int prevIdx = cpsl.FindIndex(v => v.Name == curStatElem.Name);
                                         curStatElem.IsExpanded = true;
-                                        if (fz != -1)
+                                        if (prevIdx != -1)
                                             {
-                                            curStatElem.IsExpanded = cpsl[fz].IsExpanded;
+                                            curStatElem.IsExpanded = cpsl[prevIdx].IsExpanded;
                                             }
 
                                         newcps.Add(curStatElem);
@@ -2500,10 +2496,10 @@ namespace Valritix
                                     }
 
                                 curStatElem.Group = curStat.Group;
-                                int fz = cpsl.FindIndex(v => v.Name == curStatElem.Name);
-                                if (fz != -1)
+                                int prevIdx = cpsl.FindIndex(v => v.Name == curStatElem.Name);
+                                if (prevIdx != -1)
                                     {
-                                    curStatElem.IsExpanded = cpsl[fz].IsExpanded;
+                                    curStatElem.IsExpanded = cpsl[prevIdx].IsExpanded;
                                     }
 
                                 newcps.Add(curStatElem);
