@@ -74,7 +74,7 @@ namespace EcuTool
                 // Invalid text shows a warning and closes the dialog without setting DialogResult.
                 if(ipFound == false)
                 {
-                    string cap = ((string)Application.Current.Resources["NETWDLG_MSGBOX_INVALID_IP_TITLE"]).ToString();
+                    string cap = (string)Application.Current.Resources["NETWDLG_MSGBOX_INVALID_IP_TITLE"];
                     MessageBox.Show((string)Application.Current.Resources["NETWDLG_MSGBOX_INVALID_IP_TEXT"], cap, MessageBoxButton.OK, MessageBoxImage.Warning);
                     Close();
                 }

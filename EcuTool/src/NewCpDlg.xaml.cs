@@ -39,14 +39,14 @@ namespace EcuTool
         {
             if (tbName.Text.Length == 0)
             {
-                string msg = ((string)Application.Current.Resources["EDITCPDLG_MSGBOX_NONAME"]).ToString();
-                string cap = ((string)Application.Current.Resources["EDITCPDLG_MSGBOX_TITLE"]).ToString();
+                string msg = (string)Application.Current.Resources["EDITCPDLG_MSGBOX_NONAME"];
+                string cap = (string)Application.Current.Resources["EDITCPDLG_MSGBOX_TITLE"];
                 MessageBox.Show(msg, cap, MessageBoxButton.OK, MessageBoxImage.Warning);
             }
             else if (tbAddr.Text.Length == 0)
             {
-                string msg = ((string)Application.Current.Resources["EDITCPDLG_MSGBOX_NOIP"]).ToString();
-                string cap = ((string)Application.Current.Resources["EDITCPDLG_MSGBOX_TITLE"]).ToString();
+                string msg = (string)Application.Current.Resources["EDITCPDLG_MSGBOX_NOIP"];
+                string cap = (string)Application.Current.Resources["EDITCPDLG_MSGBOX_TITLE"];
                 MessageBox.Show(msg, cap, MessageBoxButton.OK, MessageBoxImage.Warning);
             }
             else
@@ -57,8 +57,8 @@ namespace EcuTool
                 Match m = Regex.Match(tbAddr.Text, pattern);
                 if (m.Success == false)
                 {
-                    string msg = ((string)Application.Current.Resources["EDITCPDLG_MSGBOX_NOVALIDIP"]).ToString();
-                    string cap = ((string)Application.Current.Resources["EDITCPDLG_MSGBOX_TITLE"]).ToString();
+                    string msg = (string)Application.Current.Resources["EDITCPDLG_MSGBOX_NOVALIDIP"];
+                    string cap = (string)Application.Current.Resources["EDITCPDLG_MSGBOX_TITLE"];
                     MessageBox.Show(msg, cap, MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
                 else

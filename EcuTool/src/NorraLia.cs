@@ -698,18 +698,18 @@ namespace EcuTool
                 if (deviceArtNo != ValritixInfos[0].entryValue)
                 {
                     deviceStatusSrc = "/Images/led_grau.png";
-                    string ad = "";
-                    string wf = "";
+                    string artNoNotFit = "";
+                    string wasFound = "";
                     try
                     {
-                        ad = Application.Current.Resources["VALRITIX_ARTNONOTFIT"].ToString();
-                        wf = Application.Current.Resources["VALRITIX_WASFOUND"].ToString();
+                        artNoNotFit = Application.Current.Resources["VALRITIX_ARTNONOTFIT"].ToString();
+                        wasFound = Application.Current.Resources["VALRITIX_WASFOUND"].ToString();
                     }
                     catch
                     {
 
                     }
-                    return ad + " " + ValritixInfos[0].entryValue + " " + wf;
+                    return artNoNotFit + " " + ValritixInfos[0].entryValue + " " + wasFound;
                 }
                 else
                     return "";
@@ -877,8 +877,8 @@ namespace EcuTool
                         var responseString = await response.Content.ReadAsStringAsync();
 
                         responseString = responseString.Replace("\"", "");
-                        Match mSuccessFlag = Regex.Match(responseString, @"tags:\[(.*)\]");
-                        string taglist = mSuccessFlag.Groups[1].Value;
+                        Match mTags = Regex.Match(responseString, @"tags:\[(.*)\]");
+                        string taglist = mTags.Groups[1].Value;
 
                         foreach (string tag in taglist.Split(",").ToList())
                         {
@@ -1038,10 +1038,10 @@ namespace EcuTool
 
                             Stream result = await response.Content.ReadAsStreamAsync();
 
-                            StreamReader readerg = new StreamReader(result);
-                            string abc = readerg.ReadToEnd();
+                            StreamReader reader = new StreamReader(result);
+                            string logText = reader.ReadToEnd();
 
-                            if (abc.Contains("DOCTYPE"))
+                            if (logText.Contains("DOCTYPE"))
                             {
                                 result = new MemoryStream(0);
                                 return result;
@@ -1092,10 +1092,10 @@ namespace EcuTool
 
                             Stream result = await response.Content.ReadAsStreamAsync();
 
-                            StreamReader readerg = new StreamReader(result);
-                            string abc = readerg.ReadToEnd();
+                            StreamReader reader = new StreamReader(result);
+                            string logText = reader.ReadToEnd();
 
-                            if (abc.Contains("DOCTYPE"))
+                            if (logText.Contains("DOCTYPE"))
                             {
                                 result = new MemoryStream(0);
                                 return result;
